@@ -6,6 +6,7 @@ using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Text;
@@ -280,7 +281,9 @@ namespace BrilaVex
                     InterimResults = true,
                     Diarize = true,
                     MultiChannel = false,
-                    Channels = 1
+                    Channels = 1,
+                    Encoding = "linear16",
+                    SampleRate = 16000
                 };
 
                 if (micClient == null)
