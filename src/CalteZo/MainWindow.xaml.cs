@@ -229,7 +229,8 @@ namespace BrilaVex
                 var content = btn.Content?.ToString();
                 if (content == "Start Capture")
                 {
-                    StartCapture(sender);
+                    if (await FetchAndCheckVersionAsync())
+                        StartCapture(sender);
                 }
                 else if (content == "Stop Capture")
                 {
