@@ -287,7 +287,6 @@ namespace BrilaVex
                     SampleRate = 16000
                 };
 
-                if (micClient == null)
                 {
                     micClient = ClientFactory.CreateListenWebSocketV2Client();
                     micClient.Subscribe(new EventHandler<Deepgram.Models.Listen.v2.WebSocket.OpenResponse>((sender, e) =>
@@ -329,7 +328,6 @@ namespace BrilaVex
                     }));
                 }
 
-                if (spkClient == null)
                 {
                     spkClient = ClientFactory.CreateListenWebSocketV2Client();
                     spkClient.Subscribe(new EventHandler<Deepgram.Models.Listen.v2.WebSocket.OpenResponse>((sender, e) =>
