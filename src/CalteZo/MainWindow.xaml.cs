@@ -121,7 +121,11 @@ namespace BrilaVex
                 await CheckMinimumVersionAsync();
                 CaptureButton.IsEnabled = true;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Could not load your account: " + ex.Message + "\n\nCheck your connection and restart the app.",
+                    "Connection Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private bool CheckTokenBalanceAndWarn()
@@ -413,12 +417,16 @@ namespace BrilaVex
                     string cumulative_all_ConversationSummary = string.Empty;
                     int length = 0;
 
-                    try
+                    while (!token.IsCancellationRequested)
                     {
-                        while (!token.IsCancellationRequested)
+                        try
                         {
                             DateTime lastChatTime = DateTime.UtcNow;
-                            var convAll = await Dispatcher.InvokeAsync(() => ConversationTextBlock.Text);
+                            // final utterances only: the box also shows interim text, which is rewritten, and can be cleared
+                            string convAll;
+                            lock (micLock)
+                                lock (spkLock)
+                                    convAll = priorText + string.Concat(micUtterances.Concat(spkUtterances).Where(u => u.IsFinal).OrderBy(u => u.Timestamp).Select(u => u.Prefix + u.Text + "\n"));
                             if (convAll.Length > length)
                             {
                                 string delta = convAll.Substring(length);
@@ -483,7 +491,7 @@ namespace BrilaVex
                                 }
                                 string? summary = root.TryGetProperty("summary", out var s1) ? s1.GetString() : null;
                                 string? suggestion = root.TryGetProperty("suggestion", out var s2) ? s2.GetString() : null;
-                                int? numLinesToTrunc = root.TryGetProperty("numberOfLinesToTruncateFromFrontOfTranscript", out var n1) ? n1.GetInt32() : null;
+                                int? numLinesToTrunc = root.TryGetProperty("numberOfLinesToTruncateFromFrontOfTranscript", out var n1) && n1.ValueKind == JsonValueKind.Number && n1.TryGetInt32(out var lines) ? lines : null;
 
                                 if (summary != null)
                                     cumulative_all_ConversationSummary = summary;
@@ -513,8 +521,19 @@ namespace BrilaVex
                                 await Task.Delay(Math.Max(0, MIN_MS_BETWEEN_CHATGPT_REQUESTS - (int)gptMs), token);
                             }
                         }
+                        catch (TaskCanceledException) { }
+                        catch (Exception ex)
+                        {
+                            // a failed request or answer is reported, and the loop goes on after the usual wait
+                            Console.WriteLine("AI request error: " + ex.Message);
+                            _ = Dispatcher.BeginInvoke(new Action(() =>
+                            {
+                                ConversationTextBlock.AppendText("AI request error: " + ex.Message + "\n");
+                                ConversationTextBlock.ScrollToEnd();
+                            }));
+                            await Task.Delay(MIN_MS_BETWEEN_CHATGPT_REQUESTS, token);
+                        }
                     }
-                    catch (TaskCanceledException) { }
                 }
             }
             catch (Exception ex)
@@ -533,6 +552,14 @@ namespace BrilaVex
                     _cts.Dispose();
                     _cts = null;
                 }
+                // stop whatever had started before the failure
+                micStream?.Stop();
+                loopback?.StopRecording();
+                loopback?.Dispose();
+                if (micClient != null) await micClient.Stop();
+                if (spkClient != null) await spkClient.Stop();
+                Deepgram.Microphone.Library.Terminate();
+                Deepgram.Library.Terminate();
             }
         }
 

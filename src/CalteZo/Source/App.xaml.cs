@@ -11,6 +11,7 @@ public partial class App : Application
 {
     private async Task CheckForUpdatesAsync()
     {
+        Window? window = null;
         try
         {
             var um = new UpdateManager("https://releases.example/builds/Releases/");
@@ -18,7 +19,7 @@ public partial class App : Application
             if (update == null)
                 return;
 
-            var window = new Window
+            window = new Window
             {
                 Title = "Updating CalteZo",
                 Width = 340,
@@ -37,8 +38,16 @@ public partial class App : Application
             await um.DownloadUpdatesAsync(update);
             um.ApplyUpdatesAndRestart(update);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            if (window == null)
+                return;
+            // the progress window may be the only window yet: closing it must not shut the app down
+            var mode = ShutdownMode;
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            window.Close();
+            ShutdownMode = mode;
+            LogException(ex, "Update Failed");
         }
     }
 
