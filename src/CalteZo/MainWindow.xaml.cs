@@ -276,7 +276,7 @@ namespace BrilaVex
                 object micLock = new();
                 object spkLock = new();
 
-                LiveSchema cpLiveSchema = new LiveSchema
+                LiveSchema liveSchema = new LiveSchema
                 {
                     Model = DEEPGRAM_MODEL,
                     Language = "en-US",
@@ -376,8 +376,8 @@ namespace BrilaVex
                 Deepgram.Library.Initialize();
                 Deepgram.Microphone.Library.Initialize();
 
-                await micClient.Connect(cpLiveSchema);
-                await spkClient.Connect(cpLiveSchema);
+                await micClient.Connect(liveSchema);
+                await spkClient.Connect(liveSchema);
 
                 // microphone audio goes straight to the mic client
                 micStream = new Microphone(micClient.Send);
